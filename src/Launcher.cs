@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml;
@@ -12,8 +14,35 @@ internal class Launcher : Form
     private int counter;
     private string project;
 
-    private void ReleaseResources()
+    // Engine version passed to dt, and the size of each native string buffer handed to it.
+    private const int EngineVersion = 1;
+    private const int StringSize = 260;
+
+    private AxWebBrowser browser;
+    private unsafe Engine* engine;
+
+    public Launcher()
     {
+        XmlDocument doc = new XmlDocument();
+        doc.Load("launcher.xml");
+        project = get_config(doc, "/launcher/project", "Launcher");
+        Text = project;
+        string page = get_config(doc, "/launcher/page", "launcher.html");
+        browser = new AxWebBrowser();
+        browser.Dock = DockStyle.Fill;
+        Controls.Add(browser);
+        browser.FileDownload += download_handler;
+        browser.BeforeNavigate2 += navigate_handler;
+        browser.Navigate(Path.GetFullPath(page));
+    }
+
+    private unsafe void ReleaseResources()
+    {
+        if (engine != null)
+        {
+            Module1.du();
+            engine = null;
+        }
     }
 
     private string get_config(XmlDocument doc, string name, string value)
@@ -52,6 +81,36 @@ internal class Launcher : Form
     {
         // Cancels every file download started from the embedded page.
         E.cancel = true;
+    }
+
+    private unsafe void navigate_handler(object sender, DWebBrowserEvents2_BeforeNavigate2Event E)
+    {
+        // An address "run:word word ..." starts the engine with the words as its arguments.
+        string url = E.uRL.ToString();
+        if (!url.StartsWith("run:"))
+        {
+            return;
+        }
+
+        E.cancel = true;
+        if (engine != null)
+        {
+            return;
+        }
+
+        string[] words = url.Substring(4).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        int argc = words.Length + 1;
+        sbyte* buffers = stackalloc sbyte[argc * StringSize];
+        sbyte** argv = stackalloc sbyte*[argc];
+        for (int num = 0; num < argc; num++)
+        {
+            argv[num] = buffers + num * StringSize;
+            get_string(argv[num], num == 0 ? Application.ExecutablePath : words[num - 1], StringSize);
+        }
+
+        sbyte* home = stackalloc sbyte[StringSize];
+        get_string(home, project, StringSize);
+        engine = Module1.dt(EngineVersion, argc, argv, home, null);
     }
 
     protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -38,15 +38,46 @@ internal partial class Module1
     [FixedAddressValueType]
     internal unsafe static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitbegin_app_domain;
+    internal unsafe static void** __onexitbegin_app_domain;
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* __onexitend_app_domain;
+    internal unsafe static void** __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal unsafe static void* lockHandle;
 
     [FixedAddressValueType]
     internal static int lockCount;
+
+    [FixedAddressValueType]
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+
+    [FixedAddressValueType]
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+
+    [FixedAddressValueType]
+    internal static __enative_startup_state __native_startup_state;
+
+    // bg: per-process start-up done. bi: native start-up done. bm: this module did the native
+    // start-up and so owns the C runtime's shutdown. bj: the count of initialized appdomains.
+    [FixedAddressValueType]
+    internal static bool bg;
+
+    [FixedAddressValueType]
+    internal static bool bi;
+
+    [FixedAddressValueType]
+    internal static bool bm;
+
+    [FixedAddressValueType]
+    internal static int bj;
+
+    // The process exit list: begin, end (both encoded) and size.
+    [FixedAddressValueType]
+    internal unsafe static void** br;
+    [FixedAddressValueType]
+    internal unsafe static void** bs;
+    [FixedAddressValueType]
+    internal static uint bq;
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [STAThread]
@@ -69,37 +100,37 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void dr(D3D10App3DVision* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern HINSTANCE__* GetModuleHandleA(sbyte* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int stricmp(sbyte* p0, sbyte* p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport("Dravorix", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void ds(Dravorix.App* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("Dravorix", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern Dravorix.Engine* dt(int p0, Dravorix.App* p1, int p2, sbyte** p3, sbyte* p4, sbyte* p5);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("Dravorix", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern Dravorix.Engine* dt(int p0, int p1, sbyte** p2, sbyte* p3, sbyte* p4);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("Dravorix", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void du();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void delete(void* p0);
@@ -120,7 +151,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void dy(D3D9App3DVision* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* memset(void* p0, int p1, uint p2);
@@ -133,22 +164,22 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void ea(D3D10AppStereo* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern sbyte* strchr(sbyte* p0, int p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern uint strlen(sbyte* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int GetSystemMetrics(int p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* LoadImageA(HINSTANCE__* p0, sbyte* p1, uint p2, int p3, int p4, uint p5);
@@ -165,7 +196,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _getFiberPtrId();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int p0);
@@ -174,62 +205,65 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern void __security_init_cookie();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void Sleep(uint p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void ed(string p0, Exception p1);
+    // The module failed to load: raises message around the inner exception.
+    public static void ed(string p0, Exception p1)
+    {
+        throw new Exception(p0, p1);
+    }
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void ed(string p0);
+    public static void ed(string p0)
+    {
+        ed(p0, null);
+    }
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    // Raises one exception that keeps both, either of which may be null.
+    public static void ef(Exception p0, Exception p1)
+    {
+        throw new AggregateException(Array.FindAll(new[] { p0, p1 }, ex => ex != null));
+    }
+
+    public static void eg(EventHandler p0)
+    {
+        AppDomain.CurrentDomain.DomainUnload += p0;
+        AppDomain.CurrentDomain.ProcessExit += p0;
+    }
+
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ee();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void ef(Exception p0, Exception p1);
-
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void eg(EventHandler p0);
-
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void _cexit();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void terminate();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _encode_pointer(void* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _decode_pointer(void* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _encoded_null();
@@ -522,7 +556,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     private static bool IsLockInitialized()
     {
-        return df() != null;
+        return GetLockHandle() != null;
     }
 
     [DebuggerStepThrough]
@@ -571,7 +605,7 @@ internal partial class Module1
             // 128 bytes holds 32 entries of 4-byte function pointers, matching bq = 32 on a 32-bit
             // process. The list pointer is stored encoded and has to be decoded before use.
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            br = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+            br = (void**)_encode_pointer(intPtr.ToPointer());
             // The begin and end pointers start out equal, which means the list is empty.
             bs = br;
             bq = 32u;
@@ -591,7 +625,7 @@ internal partial class Module1
             // Same layout as the process-wide list: 32 slots, empty at start. Unlike
             // _initatexit_m, this always returns 1, even when the lock failed and nothing was
             // allocated.
-            __onexitend_app_domain = (__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer()));
+            __onexitend_app_domain = (__onexitbegin_app_domain = (void**)_encode_pointer(intPtr.ToPointer()));
             __exit_list_size_app_domain = 32u;
         }
 
@@ -610,5 +644,133 @@ internal partial class Module1
         // The value passed in is a metadata method token, not a real pointer. It is resolved
         // against this module to get a callable entry address.
         return (delegate*<void*>)GetThisModuleHandle().ResolveMethodHandle((int)methodToken).GetFunctionPointer().ToPointer();
+    }
+
+    /// <summary>
+    /// The start: what the C++ module's start-up did before main.
+    /// </summary>
+    [STAThread]
+    private unsafe static int Main()
+    {
+        LanguageSupport context;
+        ConstructLanguageSupport(&context);
+        try
+        {
+            Initialize(&context);
+        }
+        finally
+        {
+            DestructLanguageSupport(&context);
+        }
+
+        return main();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    private unsafe static bool bz()
+    {
+        // Per-process start-up is pending while there is no process exit list.
+        return br == null;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    private static bool ca()
+    {
+        return __native_startup_state != __enative_startup_state.__initialized;
+    }
+
+    private unsafe static void cc()
+    {
+        // This program has only the default appdomain, so the callback runs in it directly.
+        DoNothing(null);
+    }
+
+    [DebuggerStepThrough]
+    private unsafe static void cq(LanguageSupport* context)
+    {
+        SetMessage((q*)context, "The C++ module failed to load while running the appdomain initializers.\n");
+        ResetModuleInitialized();
+        ResetDomainUnloaded();
+        ResetIsDefaultDomain();
+        ResetPerProcessState();
+        ResetNativeState();
+        ResetPerAppDomainState();
+        ResetVtablesState();
+        SetMessage((q*)context, "The C++ module failed to load while checking for the default appdomain.\n");
+        isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
+        if (isDefaultDomain)
+        {
+            InitializeDefaultAppDomain(context);
+        }
+
+        if (NeedsNativeInitialization())
+        {
+            SetMessage((q*)context, "The C++ module failed to load during native initialization.\n");
+            __native_startup_state = __enative_startup_state.__initializing;
+            __native_startup_state = __enative_startup_state.__initialized;
+            bi = true;
+            bm = true;
+            SetMessage((q*)context, "The C++ module failed to load during process initialization.\n");
+            _initatexit_m();
+            bg = true;
+        }
+
+        SetMessage((q*)context, "The C++ module failed to load during appdomain initialization.\n");
+        _initatexit_app_domain();
+        RegisterUnloadHandler(context);
+        moduleInitialized = 1;
+    }
+
+    private unsafe static void ct()
+    {
+        CleanupOnExit(null);
+    }
+
+    // Calls the entries of an exit list, last first, then frees the list.
+    private unsafe static void RunExitList(void** begin, void** end)
+    {
+        void** first = (void**)_decode_pointer(begin);
+        for (void** p = (void**)_decode_pointer(end); p > first;)
+        {
+            p--;
+            ((delegate*<void>)*p)();
+        }
+
+        Marshal.FreeHGlobal(new IntPtr(first));
+    }
+
+    private unsafe static void _app_exit_callback()
+    {
+        if (__onexitbegin_app_domain != null)
+        {
+            RunExitList(__onexitbegin_app_domain, __onexitend_app_domain);
+            __onexitbegin_app_domain = (__onexitend_app_domain = null);
+            __exit_list_size_app_domain = 0u;
+            ReleaseLockReference();
+        }
+    }
+
+    private unsafe static void _exit_callback()
+    {
+        if (br != null)
+        {
+            RunExitList(br, bs);
+            br = (bs = null);
+            bq = 0u;
+            ReleaseLockReference();
+        }
+    }
+
+    [DebuggerStepThrough]
+    private unsafe static void de(object value)
+    {
+        lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    }
+
+    [DebuggerStepThrough]
+    private unsafe static void dg()
+    {
+        GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+        lockHandle = null;
     }
 }
