@@ -17,6 +17,9 @@ public unsafe class LauncherTests
     [DllImport("libc")]
     private static extern int dup2(int fd, int fd2);
 
+    [DllImport("libc")]
+    private static extern int close(int fd);
+
     // What native code writes on standard output while action runs.
     private static string NativeOutput(Action action)
     {
@@ -32,6 +35,7 @@ public unsafe class LauncherTests
             finally
             {
                 dup2(saved, 1);
+                close(saved);
             }
         }
 
