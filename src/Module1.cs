@@ -647,7 +647,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// The start: what the C++ module's start-up did before main.
+    /// Entry point: runs the C++ module's start-up, then main.
     /// </summary>
     [STAThread]
     private unsafe static int Main()

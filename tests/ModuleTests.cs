@@ -42,7 +42,7 @@ public class ModuleTests
         }
     }
 
-    // The start's own sequence: a LanguageSupport context around Initialize.
+    // Main's own sequence: a LanguageSupport context around Initialize.
     private static void Initialize()
     {
         IntPtr context = Marshal.AllocHGlobal(4);
