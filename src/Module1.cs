@@ -275,8 +275,6 @@ internal partial class Module1
     [STAThread]
     internal static int main()
     {
-        Exception ex = null;
-        int result = 0;
         // Visual styles and the text rendering default must be set before any window is created.
         // Calling them after the Launcher form exists has no effect on it, or throws.
         Application.EnableVisualStyles();
@@ -287,15 +285,14 @@ internal partial class Module1
             // including a startup failure of the renderer, ends up in the catch below.
             Application.Run(new Launcher());
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            ex = ex2;
             // Shows only the exception message, not the stack trace. The process still exits with
             // code 0 afterwards, so callers cannot tell failure from success by the exit code.
             MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
-        result = 0;
-        return result;
+
+        return 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -598,9 +595,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     private unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (TryInitializeLock() == flag)
+        if (TryInitializeLock())
         {
             // 128 bytes holds 32 entries of 4-byte function pointers, matching bq = 32 on a 32-bit
             // process. The list pointer is stored encoded and has to be decoded before use.
@@ -618,8 +614,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     private unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (TryInitializeLock() == flag)
+        if (TryInitializeLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
             // Same layout as the process-wide list: 32 slots, empty at start. Unlike
