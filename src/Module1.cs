@@ -423,9 +423,9 @@ internal partial class Module1
         {
             // Undoes the increment made in Initialize. If this was the last reference, the
             // process-wide cleanup also runs.
-            bool num = Interlocked.Decrement(ref bj) == 0;
+            bool last = Interlocked.Decrement(ref bj) == 0;
             RunAppExitCallback();
-            if (num)
+            if (last)
             {
                 ct();
             }
@@ -542,9 +542,7 @@ internal partial class Module1
     {
         if (lockHandle != null)
         {
-            nint value = (nint)lockHandle;
-            GCHandle obj = GCHandle.FromIntPtr(new IntPtr(value));
-            return (ValueType)obj;
+            return GCHandle.FromIntPtr(new IntPtr(lockHandle));
         }
         return null;
     }
