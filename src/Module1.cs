@@ -699,7 +699,6 @@ internal partial class Module1
         if (NeedsNativeInitialization())
         {
             SetMessage((q*)context, "The C++ module failed to load during native initialization.\n");
-            __native_startup_state = __enative_startup_state.__initializing;
             __native_startup_state = __enative_startup_state.__initialized;
             bi = true;
             bm = true;

@@ -103,7 +103,6 @@ public unsafe class LauncherTests
         Assert.Contains("home Sample\n", started);
         Assert.Equal("", NativeOutput(() => browser.Navigate("run:-other")));
         Assert.Contains("shut down", NativeOutput(launcher.Dispose));
-        
     }
 
     [Fact]
